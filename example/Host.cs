@@ -105,7 +105,9 @@ namespace PortalList.Example
             {
                 case "build": Build(w); break;
                 case "unbuild":
-                    foreach (ZNet peer in new[] { Server, Client }) peer.m_zdoMan.m_objects.Remove(Find(w[1]).m_uid);
+                    ZDOID gone = Find(w[1]).m_uid;
+                    Server.m_zdoMan.m_objects.Remove(gone);
+                    Client.m_zdoMan.m_objects.Remove(gone);
                     break;
                 case "go": MoveTo(new Vector3(Number(w[1]), 0f, Number(w[2]))); break;
                 case "look": Look(Find(w[1])); return;
@@ -255,12 +257,20 @@ namespace PortalList.Example
             foreach (Graphic g in window.Panel.GetComponentsInChildren<Graphic>(false))
             {
                 string text = Describe(g);
-                Rect r = g.rectTransform.WorldRect();
-                float middle = r.y + r.height / 2f;
+                Rect r = g.rectTransform.WorldRect(), unit = Unit(g, window.View);
+                float middle = unit.y + unit.height / 2f;
                 if (text == null || IsUnder(g.transform, window.View) && (middle < view.y || middle > view.yMax)) continue;
                 shown.Add(new Shown { Graphic = g, Text = text, Top = panel.yMax - r.yMax, Bottom = panel.yMax - r.y, X = r.x });
             }
             return shown.OrderBy(e => e.Top).ThenBy(e => e.X).ToList();
+        }
+
+        // a list element shows while the middle of its row (or of its cell in an editor) is inside the view
+        private static Rect Unit(Graphic g, Transform view)
+        {
+            RectTransform unit = g.rectTransform;
+            for (Transform t = unit.parent; t != view && t is RectTransform r && r.WorldRect().height <= 60f; t = t.parent) unit = r;
+            return unit.WorldRect();
         }
 
         private static bool IsUnder(Transform t, Transform ancestor)
