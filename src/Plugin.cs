@@ -122,7 +122,7 @@ namespace PortalList
             "TrophyHarpy", "TrophyLeech", "TrophyNeck", "TrophySkeleton", "TrophySkeletonHildir", "TrophySkeletonPoison", "TrophyWolf", "TrophySGolem",
             "TrophyStoneGolem", "TrophyTheElder", "TrophyCultist", "TrophySeeker", "TrophySeekerBrood", "TrophySurtling", "TrophyFrostTroll",
             "TrophyWraith", "Flametal_TreasureMap(Clone)", "GoblinTotem1", "GoblinTotemBld1(Clone)", "GoblinTotemBld2(Clone)", "GoblinTotemBld3(Clone)",
-            "GoblinTotemSpawner1(Clone)", "TrophyOlDerRoot", "TrophyVineTroll", "TrophyMenhir", "TrophyGoblinKing"
+            "GoblinTotemSpawner1(Clone)", "TrophyOlDerRoot", "TrophyVineTroll", "TrophyMenhir", "TrophyGoblinKing", "TrophyFader"
         };
         // offered together, right after the Fader's trophy
         private static readonly string[] AfterTrophies =
@@ -808,7 +808,7 @@ namespace PortalList
         {
             ZDO zdo = _source != null && _source.m_nview != null && _source.m_nview.IsValid() ? _source.m_nview.GetZDO() : null;
             if (zdo == null) return null;
-            return _entries.FirstOrDefault(e => e.Id == zdo.m_uid) ?? FromZdo(zdo);
+            return _entries?.FirstOrDefault(e => e.Id == zdo.m_uid) ?? FromZdo(zdo);
         }
 
         private static string Display(string name)
