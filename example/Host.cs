@@ -89,7 +89,7 @@ namespace PortalList.Example
                 Client.MakeCurrent();
                 if (Client != Server) Client.m_zdoMan.Learn(Server.m_zdoMan, _player.transform.position, Near);
                 ZNetScene.instance.Load(Client.m_zdoMan, _player.transform.position, Near);
-                foreach (TeleportWorld portal in UnityEngine.Object.FindObjectsByType<TeleportWorld>(FindObjectsSortMode.None)) Safe(portal.UpdatePortal);
+                foreach (TeleportWorld portal in UnityEngine.Object.FindObjectsByType<TeleportWorld>(FindObjectsSortMode.None)) Debug.Safe(portal.UpdatePortal);
                 foreach (KeyCode key in ZInput.s_down) EventSystem.Key(key);
                 ZInput.s_down.Clear();
                 ZInput.s_scrollWheel = 0f;
@@ -185,7 +185,7 @@ namespace PortalList.Example
         {
             MoveTo(zdo.GetPosition());
             Step(1);
-            Safe(() => Loaded(zdo).Teleport(_player));
+            Debug.Safe(() => Loaded(zdo).Teleport(_player));
         }
 
         // modifiers go down a frame before the key, as fingers do
@@ -311,11 +311,5 @@ namespace PortalList.Example
 
         private static float Number(string text) { return float.Parse(text, CultureInfo.InvariantCulture); }
         private static string Number(float value) { return value.ToString("0.0", CultureInfo.InvariantCulture); }
-
-        private static void Safe(Action call)
-        {
-            try { call(); }
-            catch (Exception e) { Debug.LogException(e); }
-        }
     }
 }

@@ -199,6 +199,13 @@ namespace UnityEngine
     {
         public static Action<string> Output = Console.Error.WriteLine;
         public static void LogException(Exception e) { Output("Exception: " + e); }
+
+        // a callback of the engine's: what it throws is logged, as Unity does
+        public static void Safe(Action call)
+        {
+            try { call(); }
+            catch (Exception e) { LogException(e); }
+        }
     }
 
     public static class Time

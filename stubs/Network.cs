@@ -218,8 +218,7 @@ public class ZRoutedRpc
         foreach (KeyValuePair<ZNet, Action> call in due)
         {
             call.Key.MakeCurrent();
-            try { call.Value(); }
-            catch (Exception e) { Debug.LogException(e); }
+            Debug.Safe(call.Value);
         }
         current?.MakeCurrent();
     }

@@ -33,8 +33,7 @@ namespace UnityEngine.EventSystems
     public interface IPointerEnterHandler { void OnPointerEnter(PointerEventData eventData); }
     public interface IPointerExitHandler { void OnPointerExit(PointerEventData eventData); }
 
-    // The event system's part: the pointer over an object, a click, keys to the focused input field.
-    // What a handler throws is logged, as Unity does.
+    // The event system's part: the pointer over an object, a click, keys to the focused input field
     public static class EventSystem
     {
         public static TMP_InputField focused;
@@ -50,7 +49,7 @@ namespace UnityEngine.EventSystems
                 if (enter != null) Send<IPointerEnterHandler>(enter, h => h.OnPointerEnter(new PointerEventData()));
             }
             GameObject clicked = Handler<IPointerClickHandler>(target);
-            if (focused != null && (clicked == null || clicked != focused.gameObject)) Safe(focused.DeactivateInputField);
+            if (focused != null && (clicked == null || clicked != focused.gameObject)) Debug.Safe(focused.DeactivateInputField);
             if (clicked != null) Send<IPointerClickHandler>(clicked, h => h.OnPointerClick(new PointerEventData()));
         }
 
@@ -58,7 +57,7 @@ namespace UnityEngine.EventSystems
         public static void Key(KeyCode key)
         {
             if (focused == null) return;
-            if (key == KeyCode.Return || key == KeyCode.Escape) Safe(focused.DeactivateInputField);
+            if (key == KeyCode.Return || key == KeyCode.Escape) Debug.Safe(focused.DeactivateInputField);
             else if (key >= KeyCode.A && key <= KeyCode.Z) Type(key.ToString().ToLowerInvariant());
             else if (key >= KeyCode.Alpha0 && key <= KeyCode.Alpha9) Type(((int)(key - KeyCode.Alpha0)).ToString());
             else if (key == KeyCode.Space) Type(" ");
@@ -67,7 +66,7 @@ namespace UnityEngine.EventSystems
         public static void Type(string text)
         {
             foreach (char c in text)
-                if (focused != null) Safe(() => focused.Type(c));
+                if (focused != null) Debug.Safe(() => focused.Type(c));
         }
 
         // the clicked object, or its nearest ancestor with such handlers
@@ -80,13 +79,7 @@ namespace UnityEngine.EventSystems
 
         private static void Send<T>(GameObject target, Action<T> call)
         {
-            foreach (T handler in target.GetComponents<T>()) Safe(() => call(handler));
-        }
-
-        private static void Safe(Action call)
-        {
-            try { call(); }
-            catch (Exception e) { Debug.LogException(e); }
+            foreach (T handler in target.GetComponents<T>()) Debug.Safe(() => call(handler));
         }
     }
 }
