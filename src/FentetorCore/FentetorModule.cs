@@ -4,7 +4,7 @@ using HarmonyLib;
 
 namespace FentetorCore
 {
-    // The base of a mod: a BepInEx plug-in with its own Harmony instance
+    // the base of a mod: a BepInEx plug-in with its own Harmony instance
     public abstract class FentetorModule : BaseUnityPlugin
     {
         private Harmony _harmony;

@@ -7,7 +7,7 @@ using UnityEngine.UI;
 
 namespace FentetorShared
 {
-    // A small window kit: one window open at a time, with a title, a scrolled list and a hint at the bottom
+    // a small window kit: one window open at a time, with a title, a scrolled list and a hint at the bottom
     public static class Windows
     {
         public static readonly Color Body = new Color(0.93f, 0.89f, 0.8f);
