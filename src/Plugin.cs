@@ -194,12 +194,12 @@ namespace PortalList
             public Button Edit, Share;
         }
 
-        // an icon is offered unless it is hidden; the old Flametal only while the new one has no icon
+        // an icon is offered unless it is hidden or listed before; the old Flametal only while the new one has no icon
         private static bool Offered(int index, int current)
         {
             if (index == current || index == 0) return true;
             string item = IconItems[index];
-            if (Hidden.Contains(item)) return false;
+            if (Hidden.Contains(item) || Array.IndexOf(IconItems, item) != index) return false;
             return item != "Flametal" || ItemIcon("FlametalNew") == null;
         }
 
