@@ -48,6 +48,11 @@ namespace PortalList.Example
             Client.MakeCurrent();
             _player = new GameObject("Player").AddComponent<Player>();
             _player.m_playerID = PlayerId;
+            // the player's character: its object carries the player's ID, and the server knows it
+            ZDO character = Client.m_zdoMan.CreateNewZDO(Vector3.zero, "Player".GetStableHashCode());
+            character.Set(ZDOVars.s_playerID, PlayerId);
+            Server.m_zdoMan.m_objects[character.m_uid] = character;
+            Client.m_self.m_characterID = character.m_uid;
             if (File.Exists(_profile)) _player.m_customData = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(_profile));
             Player.m_localPlayer = _player;
             Splatform.PlatformManager.DistributionPlatform.LocalUser.PlatformUserID = "Player_" + PlayerId;

@@ -633,6 +633,12 @@ namespace PortalList
             int what = package.ReadInt();
             string text = package.ReadString();
             int value = package.ReadInt();
+            // the sender may change a portal of nobody's or its own, and share only its own
+            ZNetPeer peer = ZNet.instance.GetPeer(sender);
+            ZDO character = peer != null ? ZDOMan.instance?.GetZDO(peer.m_characterID) : null;
+            ZDO zdo = ZDOMan.instance?.GetZDO(id);
+            long creator = zdo != null ? zdo.GetLong(ZDOVars.s_creator, 0L) : 0L;
+            if (character == null || (creator != 0L || what == EditShared) && creator != character.GetLong(ZDOVars.s_playerID, 0L)) return;
             Apply(id, what, text, value, Loaded(id));
         }
 

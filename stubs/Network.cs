@@ -45,6 +45,7 @@ public static class ZDOVars
     public static readonly int s_tag = "tag".GetStableHashCode();
     public static readonly int s_tagauthor = "tagauthor".GetStableHashCode();
     public static readonly int s_creator = "creator".GetStableHashCode();
+    public static readonly int s_playerID = "playerID".GetStableHashCode();
 }
 
 public class ZDOExtraData
@@ -143,6 +144,12 @@ public class ZPackage
     public Quaternion ReadQuaternion() { return new Quaternion(m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle(), m_reader.ReadSingle()); }
 }
 
+// a peer as the others see it: its player's character
+public class ZNetPeer
+{
+    public ZDOID m_characterID = ZDOID.None;
+}
+
 // one peer: its network, objects, routed calls and game
 public class ZNet
 {
@@ -154,6 +161,7 @@ public class ZNet
     public readonly ZDOMan m_zdoMan;
     public readonly ZRoutedRpc m_routedRpc;
     public readonly Game m_game = new Game();
+    public readonly ZNetPeer m_self = new ZNetPeer();
 
     public ZNet(long peerID, bool isServer, long worldUID)
     {
@@ -164,6 +172,8 @@ public class ZNet
         m_routedRpc = new ZRoutedRpc(this);
         s_peers.Add(this);
     }
+
+    public ZNetPeer GetPeer(long uid) { return s_peers.FirstOrDefault(p => p.m_peerID == uid && p != this)?.m_self; }
 
     public bool IsServer() { return m_isServer; }
     public long GetWorldUID() { return m_worldUID; }
