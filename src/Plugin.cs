@@ -1135,7 +1135,7 @@ namespace PortalList
             Color background = isHere ? new Color(1f, 0.72f, 0.36f, 0.09f) : index % 2 == 0 ? FentetorShared.Windows.RowEven : FentetorShared.Windows.RowOdd;
             row.Background.color = background;
             if (row.Hover != null) row.Hover.Normal = background;
-            row.Stripe.color = e.Color > 0 ? ColorOf(e.Color) : new Color(0f, 0f, 0f, 0f);
+            row.Stripe.color = e.Color > 0 ? ColorOf(e.Color) : Color.clear;
             if (row.Star != null)
             {
                 bool favourite = Favourites.Contains(KeyOf(e));
@@ -1145,7 +1145,7 @@ namespace PortalList
             row.Icon.sprite = IconOf(e);
             row.Icon.color = row.Icon.sprite != null ? Color.white : new Color(0f, 0f, 0f, 0.3f);
             row.Kind.sprite = PortalIcon(e.Prefab);
-            row.Kind.color = row.Kind.sprite != null ? Color.white : new Color(0f, 0f, 0f, 0f);
+            row.Kind.color = row.Kind.sprite != null ? Color.white : Color.clear;
             row.Name.text = Display(e.Name);
             row.Name.color = ColorOf(e.Color);
             row.Biome.text = Biome(e.Position) + (linked ? "  ·  linked by name" : "") + (PinHidden(e) && Favourites.Contains(KeyOf(e)) ? "  ·  no pin" : "");
