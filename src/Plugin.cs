@@ -544,8 +544,8 @@ namespace PortalList
         private static bool Visible(Entry e, long who) { return e.Creator == 0L || e.Shared || e.Creator == who; }
         private static bool MayShare(Entry e) { return Me != 0L && e.Creator == Me; }
         // two portals pair when they have the same owner, or when both are open to everyone
-        private static bool Open(ZDO zdo) { return zdo.GetLong(ZDOVars.s_creator, 0L) == 0L || zdo.GetInt(SharedKey, 0) == 1; }
-        private static bool MayPair(ZDO a, ZDO b) { return a == null || b == null || a.GetLong(ZDOVars.s_creator, 0L) == b.GetLong(ZDOVars.s_creator, 0L) || (Open(a) && Open(b)); }
+        private static bool OpenToAll(ZDO zdo) { return zdo.GetLong(ZDOVars.s_creator, 0L) == 0L || zdo.GetInt(SharedKey, 0) == 1; }
+        private static bool MayPair(ZDO a, ZDO b) { return a == null || b == null || a.GetLong(ZDOVars.s_creator, 0L) == b.GetLong(ZDOVars.s_creator, 0L) || (OpenToAll(a) && OpenToAll(b)); }
         // the game's tag pairing, limited to the portals that may pair
         [HarmonyPatch(typeof(Game), nameof(Game.FindRandomUnconnectedPortal)), HarmonyPrefix]
         private static bool PairAllowed(Game __instance, List<ZDO> portals, ZDO skip, string tag, ref ZDO __result)
