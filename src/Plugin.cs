@@ -1129,8 +1129,7 @@ namespace PortalList
             if (!Rows.TryGetValue(e.Id, out RowParts row) || row.Rect == null) Rows[e.Id] = row = MakeRow(w, e.Id, isHere);
             row.E = e;
             shown.Add(e.Id);
-            float width = w.RowWidth;
-            FentetorShared.Windows.Place(row.Rect, 0f, y, width, RowHeight);
+            FentetorShared.Windows.Place(row.Rect, 0f, y, w.RowWidth, RowHeight);
             if (!row.Rect.gameObject.activeSelf) row.Rect.gameObject.SetActive(true);
             Color background = isHere ? new Color(1f, 0.72f, 0.36f, 0.09f) : index % 2 == 0 ? FentetorShared.Windows.RowEven : FentetorShared.Windows.RowOdd;
             row.Background.color = background;
@@ -1408,8 +1407,7 @@ namespace PortalList
             Player player = Player.m_localPlayer;
             if (player == null || source == null || player.IsDead() || player.IsTeleporting() || InventoryGui.IsVisible() || Minimap.IsOpen()) return;
             LoadMine();
-            string here = Here(source);
-            string newest = NewestTrip(here);
+            string newest = NewestTrip(Here(source));
             if (newest == null)
             {
                 player.Message(MessageHud.MessageType.Center, "No portal used yet: E opens the list");
@@ -1462,8 +1460,7 @@ namespace PortalList
                 player.Message(MessageHud.MessageType.Center, "$msg_blockedbyboss");
                 return;
             }
-            bool allowAll = _source != null && _source.m_allowAllItems;
-            if (!player.IsTeleportable(allowAll))
+            if (!player.IsTeleportable(_source != null && _source.m_allowAllItems))
             {
                 player.Message(MessageHud.MessageType.Center, "$msg_noteleport");
                 return;
